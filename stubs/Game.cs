@@ -499,8 +499,7 @@ public class ZNetScene : Object
         foreach ((string name, string takes, Heightmap.Biome biome, float escape) in new[]
             { ("Perch", "FishingBait", Heightmap.Biome.Meadows, 4f), ("Pike", "FishingBaitForest", Heightmap.Biome.BlackForest, 5f) })
         {
-            Item(name, name, ItemDrop.ItemData.ItemType.Fish, 1);
-            GameObject prefab = GetPrefab(name);
+            GameObject prefab = Item(name, name, ItemDrop.ItemData.ItemType.Fish, 1).m_dropPrefab;
             prefab.AddComponent<ZNetView>();
             Fish fish = prefab.AddComponent<Fish>();
             fish.m_escapeLimit = escape;
