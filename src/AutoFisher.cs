@@ -373,16 +373,16 @@ internal static class AutoFisher
     {
         // Maps a bait prefab name to the first matching ammo stack found; later stacks of the same
         // bait are ignored.
-        var coloured = new Dictionary<string, ItemDrop.ItemData>();
+        var carriedBaits = new Dictionary<string, ItemDrop.ItemData>();
         foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
         {
             if (item.m_shared.m_ammoType != rod.m_shared.m_ammoType || item.m_dropPrefab == null) continue;
             if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Ammo &&
                 item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.AmmoNonEquipable) continue;
-            if (!coloured.ContainsKey(item.m_dropPrefab.name))
-                coloured[item.m_dropPrefab.name] = item;
+            if (!carriedBaits.ContainsKey(item.m_dropPrefab.name))
+                carriedBaits[item.m_dropPrefab.name] = item;
         }
-        if (coloured.Count == 0) return;
+        if (carriedBaits.Count == 0) return;
 
         // vote with nearby fish: a bait counts more the closer its fish is
         Vector3 aim = player.transform.forward;
@@ -405,7 +405,7 @@ internal static class AutoFisher
                 if (!bs.m_bait || bs.m_chance <= 0f) continue;
                 string prefabName = bs.m_bait.name;
                 availBaits.Add(prefabName);
-                if (!coloured.ContainsKey(prefabName)) continue;
+                if (!carriedBaits.ContainsKey(prefabName)) continue;
                 votes.TryGetValue(prefabName, out float v);
                 // Each vote is worth between 1 and 2. With HookRange 10 the range is 25, so a fish
                 // 5 m from the reference point adds 1.8 and one 25 m away adds 1.0.
@@ -433,14 +433,14 @@ internal static class AutoFisher
                 {
                     if (!bs.m_bait || bs.m_chance <= 0f) continue;
                     availBaits.Add(bs.m_bait.name);
-                    if (coloured.ContainsKey(bs.m_bait.name) && bs.m_chance > pref)
+                    if (carriedBaits.ContainsKey(bs.m_bait.name) && bs.m_chance > pref)
                     {
                         pref = bs.m_chance;
                         bestPrefab = bs.m_bait.name;
                     }
                 }
             }
-            if (bestPrefab == null && BiomeBait.TryGetValue(biomeHere, out string biomeBait) && coloured.ContainsKey(biomeBait))
+            if (bestPrefab == null && BiomeBait.TryGetValue(biomeHere, out string biomeBait) && carriedBaits.ContainsKey(biomeBait))
                 bestPrefab = biomeBait;
         }
 
@@ -462,7 +462,7 @@ internal static class AutoFisher
         }
         _lastMissingBaitMsg = null;
 
-        ItemDrop.ItemData bait = coloured[bestPrefab];
+        ItemDrop.ItemData bait = carriedBaits[bestPrefab];
         // Equips and announces only when the bait changes.
         if (player.GetAmmoItem() != bait)
         {
