@@ -204,20 +204,20 @@ internal static class AutoFisher
         var main = attack.m_weapon.m_lastProjectile
             ? attack.m_weapon.m_lastProjectile.GetComponent<Projectile>() : null;
         // extra lines use the same bait as the main line
-        ItemDrop.ItemData lever = attack.m_lastUsedAmmo;
-        if (!main || lever == null || !lever.m_dropPrefab) return;
+        ItemDrop.ItemData ammo = attack.m_lastUsedAmmo;
+        if (!main || ammo == null || !ammo.m_dropPrefab) return;
 
         // The bait's own projectile prefab is used when it has one, else the attack's.
-        GameObject baitPrefab = lever.m_shared.m_attack.m_attackProjectile
-            ? lever.m_shared.m_attack.m_attackProjectile : attack.m_attackProjectile;
-        if (!baitPrefab) return;
-        string leverPrefabName = lever.m_dropPrefab.name;
+        GameObject projectilePrefab = ammo.m_shared.m_attack.m_attackProjectile
+            ? ammo.m_shared.m_attack.m_attackProjectile : attack.m_attackProjectile;
+        if (!projectilePrefab) return;
+        string ammoPrefabName = ammo.m_dropPrefab.name;
 
         Inventory inventory = player.GetInventory();
         int mainStack = 0;
         foreach (ItemDrop.ItemData item in inventory.GetAllItems())
         {
-            if (IsBaitItem(item, leverPrefabName)) mainStack += item.m_stack;
+            if (IsBaitItem(item, ammoPrefabName)) mainStack += item.m_stack;
         }
         // One slot is held back, since Cast stops when no slot is empty. A full inventory gives -1
         // here.
@@ -241,18 +241,18 @@ internal static class AutoFisher
             ItemDrop.ItemData baitItem = null;
             foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
-                if (IsBaitItem(item, leverPrefabName)) { baitItem = item; break; }
+                if (IsBaitItem(item, ammoPrefabName)) { baitItem = item; break; }
             }
             if (baitItem == null) return;
 
-            GameObject go = UnityEngine.Object.Instantiate(baitPrefab, origin, Quaternion.LookRotation(vel));
+            GameObject go = UnityEngine.Object.Instantiate(projectilePrefab, origin, Quaternion.LookRotation(vel));
             var bait = go.GetComponent<Projectile>();
             if (!bait)
             {
                 UnityEngine.Object.Destroy(go);
                 return;
             }
-            bait.Setup(player, vel, main.m_hitNoise, null, attack.m_weapon, lever);
+            bait.Setup(player, vel, main.m_hitNoise, null, attack.m_weapon, ammo);
             bait.m_spawnOnHit = main.m_spawnOnHit;
             bait.m_spawnOnHitChance = main.m_spawnOnHitChance;
             // One bait is taken per extra line, only after its projectile has been set up.
