@@ -230,9 +230,8 @@ internal static class AutoFisher
         if (cast <= 0) return;
 
         // aim the extra lines at water in front of the player, starting from the main line's throw
-        Vector3 dir = main.m_vel;
         Vector3 origin = main.transform.position;
-        List<Vector3> throws = PickWaterThrows(main, origin, dir, cast);
+        List<Vector3> throws = PickWaterThrows(main, origin, main.m_vel, cast);
         if (throws.Count < cast)
             player.Message(MessageHud.MessageType.TopLeft, "Casting " + (throws.Count + 1) + " of " + (extra + 1) + " lines (only room for " + (throws.Count + 1) + " in the water in front of you)");
         foreach (Vector3 vel in throws)
