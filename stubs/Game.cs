@@ -293,8 +293,9 @@ public class Projectile : MonoBehaviour
         Vector3 from = transform.position;
         m_vel += Vector3.down * (m_gravity * dt);
         m_vel += -m_vel.normalized * (m_vel.sqrMagnitude * m_drag * dt);
-        bool hit = Physics.Linecast(from, from + m_vel * dt, out RaycastHit hitInfo, ~0, QueryTriggerInteraction.Ignore);
-        Vector3 pos = transform.position = hit ? hitInfo.point : from + m_vel * dt;
+        Vector3 to = from + m_vel * dt;
+        bool hit = Physics.Linecast(from, to, out RaycastHit hitInfo, ~0, QueryTriggerInteraction.Ignore);
+        Vector3 pos = transform.position = hit ? hitInfo.point : to;
         if (hit || pos.y < Floating.GetLiquidLevel(pos, 1f, LiquidType.All))
         {
             if (m_spawnOnHit && Random.value < m_spawnOnHitChance)
